@@ -92,10 +92,7 @@ public class Host
     {
         var go = new GameObject("Lazarus");
         go.transform.position = position;
-        var collider = go.AddComponent<BoxCollider>();
-        collider.isTrigger = true;
-        collider.center = new Vector3(0f, 1f, 0f);
-        collider.size = new Vector3(1.5f, 2f, 1.5f);
+        Trigger(go, new Vector3(1.5f, 2f, 1.5f));
         var ai = go.AddComponent<LazarusAI>();
         go.AddComponent<EnemyAICollisionDetect>().mainScript = ai;
         foreach (var field in typeof(LazarusAI).GetFields(BindingFlags.Public | BindingFlags.Instance))
@@ -131,10 +128,7 @@ public class Host
     {
         var go = GameObject.Prefab("Electricity");
         var area = go.AddComponent<ElectricAreaDamage>();
-        area.damageDetectCollider = go.AddComponent<BoxCollider>();
-        area.damageDetectCollider.isTrigger = true;
-        area.damageDetectCollider.center = new Vector3(0f, 1f, 0f);
-        area.damageDetectCollider.size = new Vector3(6f, 2f, 6f);
+        area.damageDetectCollider = Trigger(go, new Vector3(6f, 2f, 6f));
         area.electricAudio = go.AddComponent<AudioSource>();
         area.electricAudio.clip = new AudioClip { name = "electricity" };
         return go;
@@ -144,10 +138,7 @@ public class Host
     {
         var go = new GameObject("Door");
         go.transform.position = position;
-        var trigger = go.AddComponent<BoxCollider>();
-        trigger.isTrigger = true;
-        trigger.center = new Vector3(0f, 1f, 0f);
-        trigger.size = new Vector3(3f, 2f, 3f);
+        Trigger(go, new Vector3(3f, 2f, 3f));
         go.AddComponent<DoorLock>().isLocked = locked;
         go.AddComponent<AnimatedObjectTrigger>();
     }
@@ -163,6 +154,16 @@ public class Host
         entrance.entrancePoint = Child(go, "EntrancePoint", new Vector3(0f, 0f, 1f));
         entrance.doorAudios = new[] { new AudioClip { name = "door" } };
         entrance.entrancePointAudio = go.AddComponent<AudioSource>();
+    }
+
+    /// <summary>A trigger box standing on the object's feet.</summary>
+    private static BoxCollider Trigger(GameObject go, Vector3 size)
+    {
+        var box = go.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.center = new Vector3(0f, 1f, 0f);
+        box.size = size;
+        return box;
     }
 
     private static Transform Child(GameObject parent, string name, Vector3 offset)
