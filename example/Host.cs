@@ -7,7 +7,6 @@ using System.Reflection;
 using GameNetcodeStuff;
 using Lazarus;
 using UnityEngine;
-using UnityEngine.AI;
 
 public class Host
 {
@@ -44,7 +43,8 @@ public class Host
                 case "spawn": Enemy = Spawn(Point(0)); break;
                 case "door": PlaceDoor(Point(0), words.Contains("locked")); break;
                 case "entrance": PlaceEntrance((int)At(0), Point(1)); break;
-                case "hit": Enemy.HitEnemy((int)At(1), Players[(int)At(0)], true); break;
+                case "hit" or "stun" or "destroy" when !Enemy: Console.WriteLine($"no enemy for: {line}"); break;
+                case "hit": Enemy.HitEnemy((int)At(1), Players.ElementAtOrDefault((int)At(0)), true); break;
                 case "stun": Enemy.SetEnemyStunned(true, At(0)); break;
                 case "wait": PlayerLoop.Run(At(0)); break;
                 case "destroy": UnityEngine.Object.Destroy(Enemy.gameObject); break;
@@ -53,7 +53,6 @@ public class Host
             }
         }
         catch (FormatException) { Console.WriteLine($"missing number in: {line}"); }
-        catch (Exception e) when (e is NullReferenceException or IndexOutOfRangeException) { Console.WriteLine($"nothing to act on: {line}"); }
     }
 
     public string Status()
@@ -61,7 +60,7 @@ public class Host
         var e = Enemy;
         var lines = Players.Where(p => p != null).Select(p =>
             $"player {p.playerClientId} at {p.transform.position} health {p.health} dead {p.isPlayerDead} cause {p.causeOfDeath}");
-        if (e == null) return string.Join("\n", lines.Prepend("no enemy"));
+        if (!e) return string.Join("\n", lines.Prepend("no enemy"));
         return string.Join("\n", lines.Prepend($"enemy state {e.currentBehaviourStateIndex} hp {e.enemyHP} speed {e.agent.speed} at {e.transform.position} " +
             $"target {(e.targetPlayer ? e.targetPlayer.playerClientId.ToString() : "none")} owner {e.OwnerClientId} outside {e.isOutside} canDie {e.enemyType.canDie}"));
     }
