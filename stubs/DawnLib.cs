@@ -23,8 +23,8 @@ namespace DawnLib
         private readonly Dictionary<string, string> settings;
 
         protected AssetLoader(string settingsPath) =>
-            settings = File.ReadLines(settingsPath).Where(l => l.Contains('='))
-                .ToDictionary(l => l.Substring(0, l.IndexOf('=')).Trim(), l => l.Substring(l.IndexOf('=') + 1).Trim());
+            settings = File.ReadLines(settingsPath).Select(l => l.Split('=', 2)).Where(pair => pair.Length == 2)
+                .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim());
 
         /// <summary>An unknown name throws, as a dictionary lookup does.</summary>
         public ConfigEntry<T> GetConfig<T>(string name) =>

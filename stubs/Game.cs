@@ -17,12 +17,11 @@ public class EnemyType
 public class AISearchRoutine
 {
     public bool inProgress;
-    public Vector3 currentSearchStartPosition;
 }
 
 public class EnemyAI : NetworkBehaviour
 {
-    public const float sightRange = 60f;
+    public const int sightRange = 60;
     public EnemyType enemyType;
     public NavMeshAgent agent;
     public Animator creatureAnimator;
@@ -85,7 +84,7 @@ public class EnemyAI : NetworkBehaviour
         .Where(p => p != null && !p.isPlayerDead && p.isInsideFactory != isOutside && Vector3.Distance(p.transform.position, transform.position) <= range)
         .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
 
-    public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1) => ClosestPlayer(range);
+    public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = sightRange, int proximityAwareness = -1) => ClosestPlayer(range);
 
     public bool TargetClosestPlayer(float bufferDistance = 1.5f, bool requireLineOfSight = false, float viewWidth = 70f)
     {
@@ -104,7 +103,7 @@ public class EnemyAI : NetworkBehaviour
     public void StartSearch(Vector3 startOfSearch, AISearchRoutine newSearch = null)
     {
         newSearch.inProgress = true;
-        newSearch.currentSearchStartPosition = destination = startOfSearch;
+        destination = startOfSearch;
         movingTowardsTargetPlayer = false;
         agent.SetDestination(startOfSearch);
     }
