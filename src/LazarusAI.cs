@@ -180,6 +180,7 @@ namespace Lazarus
         private Coroutine killPlayerCoroutine;
         private Coroutine chargeCoroutine;
         private Coroutine shockCoroutine;
+        private Coroutine alphaCoroutine;
         /// <summary>
         /// Counts down in Update after a broken grab sets it to 3.
         /// </summary>
@@ -446,8 +447,8 @@ namespace Lazarus
             }
 
             // Random.Range with int arguments returns 1 to 9. A value above 6 (7, 8 or 9) starts a
-            // fade, a 3-in-9 chance every 5 s outside states 1 and 4. UnityEngine.Random is not
-            // shared, so fades happen independently on each client.
+            // fade unless one is running, a 3-in-9 chance every 5 s outside states 1 and 4.
+            // UnityEngine.Random is not shared, so fades happen independently on each client.
             if(currentBehaviourStateIndex != 1 && currentBehaviourStateIndex != 4)
             {
                 alphaTimer += Time.deltaTime;
@@ -455,9 +456,9 @@ namespace Lazarus
                 {
                     alphaTimer = 0f;
                     float pick = Random.Range(1, 10);
-                    if (pick > 6)
+                    if (pick > 6 && alphaCoroutine == null)
                     {
-                        StartCoroutine(playWithAlpha());
+                        alphaCoroutine = StartCoroutine(playWithAlpha());
                     }
                 }
             }
@@ -490,6 +491,13 @@ namespace Lazarus
                     creatureAnimator.SetBool("isGrabbing", false); // Stop charge animation
                     creatureAnimator.speed = 1f; // Reset animation speed
                     if(chargeCoroutine != null) StopCoroutine(chargeCoroutine);
+                    // The stopped dash cannot restore its glow or cooldown, so that is done here.
+                    eyeMat.SetColor("_EmissiveColor", baseEyeColor);
+                    currentSkin.SetColor("_EmissiveColor", baseSkinEmis);
+                    if (IsOwner)
+                    {
+                        abilityCooldown = 0f;
+                    }
                 }
 
                 
@@ -1697,6 +1705,8 @@ namespace Lazarus
             else if (targetLevel == 4) targetMaterial = lvl4mat;
 
             StopCoroutine("TransitionSkinRoutine");
+            if (alphaCoroutine != null) StopCoroutine(alphaCoroutine);
+            alphaCoroutine = null;
             StartCoroutine(TransitionSkinRoutine(targetMaterial));
         }
 
@@ -1799,6 +1809,7 @@ namespace Lazarus
             }
             material.SetFloat("_AlphaCutoff", 0.01f);
             eyeMat.SetFloat("_AlphaCutoff", 0.01f);
+            alphaCoroutine = null;
         }
     }
 }
