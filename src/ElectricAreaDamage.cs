@@ -33,13 +33,13 @@ public class ElectricAreaDamage : NetworkBehaviour
     private void OnTriggerStay(Collider other)
     {
         if (damageIFrame <= 0.25f) return;
-        PlayerControllerB playerControllerB = other.GetComponent<PlayerControllerB>();
+        PlayerControllerB player = other.GetComponent<PlayerControllerB>();
         // Each client damages only its own player.
-        if (playerControllerB != null && playerControllerB == GameNetworkManager.Instance.localPlayerController && !playerControllerB.isPlayerDead)
+        if (player != null && player == GameNetworkManager.Instance.localPlayerController && !player.isPlayerDead)
         {
             damageIFrame = 0f;
-            playerControllerB.DamagePlayer(LazarusAI.electricAttackDamage, true, true, CauseOfDeath.Electrocution, 3);
-            Plugin.Logger.LogDebug("Player damaged " + playerControllerB.playerUsername);
+            player.DamagePlayer(LazarusAI.electricAttackDamage, true, true, CauseOfDeath.Electrocution, 3);
+            Plugin.Logger.LogDebug("Player damaged " + player.playerUsername);
         }
     }
 }

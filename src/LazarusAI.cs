@@ -982,9 +982,9 @@ namespace Lazarus
 
         /// <summary>
         /// Holds the victim at grabPos for 1.5 s on every client. The server's copy then asks for
-        /// the kill to finish. The parameter hides the targetPlayer field inside this method.
+        /// the kill to finish.
         /// </summary>
-        private IEnumerator executionRoutine(PlayerControllerB targetPlayer)
+        private IEnumerator executionRoutine(PlayerControllerB victim)
         {
             if (IsOwner)
             {
@@ -996,12 +996,12 @@ namespace Lazarus
 
             // The body turns only on the horizontal plane toward the eye, while the camera gets
             // the full direction including pitch.
-            Vector3 lookDir = (eye.position - targetPlayer.gameplayCamera.transform.position).normalized;
-            targetPlayer.transform.rotation = Quaternion.LookRotation(new Vector3(lookDir.x, 0f, lookDir.z));
-            targetPlayer.gameplayCamera.transform.rotation = Quaternion.LookRotation(lookDir);
+            Vector3 lookDir = (eye.position - victim.gameplayCamera.transform.position).normalized;
+            victim.transform.rotation = Quaternion.LookRotation(new Vector3(lookDir.x, 0f, lookDir.z));
+            victim.gameplayCamera.transform.rotation = Quaternion.LookRotation(lookDir);
 
-            targetPlayer.isInElevator = false;
-            targetPlayer.isInHangarShipRoom = false;
+            victim.isInElevator = false;
+            victim.isInHangarShipRoom = false;
             creatureSFX.PlayOneShot(strangulation);
 
             //Hand eye effect
@@ -1028,19 +1028,19 @@ namespace Lazarus
                     agent.speed = 0f;
                     agent.velocity = Vector3.zero;
                 }
-                if (targetPlayer == null)
+                if (victim == null)
                 {
                     // Only the server sends the stop, with hitter -1, so a lost, released or dead
                     // victim ends the grab once for everyone.
                     if (IsServer) StopKillAnimationServerRpc(-1);
                     yield break;
                 }
-                else if (targetPlayer.inAnimationWithEnemy != this)
+                else if (victim.inAnimationWithEnemy != this)
                 {
                     if (IsServer) StopKillAnimationServerRpc(-1);
                     yield break;
                 }
-                else if (targetPlayer.isPlayerDead)
+                else if (victim.isPlayerDead)
                 {
                     if (IsServer) StopKillAnimationServerRpc(-1);
                     yield break;
@@ -1055,7 +1055,7 @@ namespace Lazarus
                 
                 // The player's position is overwritten every frame, so the victim cannot move out
                 // of the hold.
-                targetPlayer.transform.position = targetPos;
+                victim.transform.position = targetPos;
                 
 
                 elapsed += Time.deltaTime;
@@ -1067,7 +1067,7 @@ namespace Lazarus
             {
                 // Only the server's coroutine reports completion, so the kill is applied once even
                 // though every client runs this routine.
-                KillFinishedServerRpc( (int)targetPlayer.playerClientId);
+                KillFinishedServerRpc( (int)victim.playerClientId);
             }
 
         }
@@ -1152,7 +1152,7 @@ namespace Lazarus
         public void StopKillAnimationClientRpc(int hitterId)
         {
             // Holds the player who broke the grab, if any.
-            PlayerControllerB gobbler = null;
+            PlayerControllerB hitter = null;
 
             if (targetPlayerHolder != null)
             {
@@ -1190,11 +1190,11 @@ namespace Lazarus
             // means no hitter.
             if(hitterId != -1)
             {
-                gobbler = StartOfRound.Instance.allPlayerScripts[hitterId];
+                hitter = StartOfRound.Instance.allPlayerScripts[hitterId];
 
-                if (gobbler != null && IsServer)
+                if (hitter != null && IsServer)
                 {
-                    targetPlayer = gobbler;
+                    targetPlayer = hitter;
                 }
             }
 
@@ -1582,11 +1582,11 @@ namespace Lazarus
             {
                 // A charge collision requests the neck grab once per contact. The local flag stops
                 // chargeAtPlayer from running its recovery.
-                PlayerControllerB player2 = MeetsStandardPlayerCollisionConditions(other, false, false);
-                if (player2 != null && !inSpecialAnimation)
+                PlayerControllerB grabTarget = MeetsStandardPlayerCollisionConditions(other, false, false);
+                if (grabTarget != null && !inSpecialAnimation)
                 {
                     hasCollidedDuringCharge = true;
-                    GrabPlayerByNeckServerRpc((int)player2.playerClientId);
+                    GrabPlayerByNeckServerRpc((int)grabTarget.playerClientId);
                 }
             }
 
@@ -1596,13 +1596,13 @@ namespace Lazarus
             {
                 return;
             }
-            PlayerControllerB player1 = MeetsStandardPlayerCollisionConditions(other, false, false);
-            if (player1 != null)
+            PlayerControllerB hitPlayer = MeetsStandardPlayerCollisionConditions(other, false, false);
+            if (hitPlayer != null)
             {
                 timeSinceLastAttack = 0f;
                 // Damage is the current phase's melee value, and the attack animation is relayed
                 // to all clients.
-                player1.DamagePlayer(lvlDamageCurrent, true, true, CauseOfDeath.Bludgeoning, 0, false, default(Vector3));
+                hitPlayer.DamagePlayer(lvlDamageCurrent, true, true, CauseOfDeath.Bludgeoning, 0, false, default(Vector3));
                 PlayAttackAnimationServerRpc();
                 if (GameNetworkManager.Instance.localPlayerController != null)
                 {
