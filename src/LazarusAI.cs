@@ -173,7 +173,7 @@ namespace Lazarus
         private EntranceTeleport[] allTeleports;
 
         // Kill Ability
-        private GameNetcodeStuff.PlayerControllerB targetPlayerHolder;
+        private PlayerControllerB targetPlayerHolder;
         /// <summary>
         /// Handle to executionRoutine, so either kill-ending RPC or a fresh grab can stop it.
         /// </summary>
@@ -333,8 +333,7 @@ namespace Lazarus
 
             // Upper bound is exclusive, so every overalls material can be chosen. An empty array
             // would make the index invalid.
-            int pick = enemyRandom.Next(0, overallsArray.Length);
-            overallsRenderer.SetMaterial(overallsArray[pick]);
+            overallsRenderer.SetMaterial(overallsArray[enemyRandom.Next(0, overallsArray.Length)]);
 
             agent.speed = lvl1Speed;
 
@@ -455,8 +454,7 @@ namespace Lazarus
                 if (alphaTimer > 5f)
                 {
                     alphaTimer = 0f;
-                    float pick = Random.Range(1, 10);
-                    if (pick > 6 && alphaCoroutine == null)
+                    if (Random.Range(1, 10) > 6 && alphaCoroutine == null)
                     {
                         alphaCoroutine = StartCoroutine(playWithAlpha());
                     }
@@ -548,8 +546,7 @@ namespace Lazarus
                 if (randomGroanTimer > 5f)
                 {
                     randomGroanTimer = 0f;
-                    float pick = Random.Range(1, 10);
-                    if (pick > 5)
+                    if (Random.Range(1, 10) > 5)
                     {
                         Plugin.Logger.LogDebug("  Playing random groan SFX");
                         creatureSFX.PlayOneShot(roamingNoises[enemyRandom.Next(0, roamingNoises.Length)]);
@@ -625,16 +622,14 @@ namespace Lazarus
                                         // fallback.
                                         if(correspondingDoor.entrancePoint != null)
                                         {
-                                            Vector3 targetPos = correspondingDoor.entrancePoint.position;
                                             // Passing !isOutside flips the side, because the
                                             // paired door is always on the opposite side.
-                                            TeleportEnemyAndSync(targetPos, !isOutside); 
+                                            TeleportEnemyAndSync(correspondingDoor.entrancePoint.position, !isOutside);
                                         }
 
                                         else
                                         {
-                                            Vector3 targetPos = correspondingDoor.transform.position;
-                                            TeleportEnemyAndSync(targetPos, !isOutside);
+                                            TeleportEnemyAndSync(correspondingDoor.transform.position, !isOutside);
                                         }
                                     }
                                 }
@@ -931,7 +926,7 @@ namespace Lazarus
             if (serverIsGrabbing || hasStartedKillAnim || isExecutingKill)
                 return;
 
-            GameNetcodeStuff.PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
+            PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
             if (player == null || player.isPlayerDead)
             {
                 return;
@@ -961,7 +956,7 @@ namespace Lazarus
             }
 
             isChargeRecovering = false;
-            GameNetcodeStuff.PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
+            PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[playerId];
 
             isCharging = false;
             seeingPlayerTimer = 0f;
@@ -1050,12 +1045,9 @@ namespace Lazarus
                     yield break;
                 }
 
-                // Continuously snap to grabPos
-                Vector3 targetPos = grabPos.position;
-                
-                // The player's position is overwritten every frame, so the victim cannot move out
-                // of the hold.
-                victim.transform.position = targetPos;
+                // Continuously snap to grabPos. The player's position is overwritten every frame, so
+                // the victim cannot move out of the hold.
+                victim.transform.position = grabPos.position;
                 
 
                 elapsed += Time.deltaTime;
@@ -1067,7 +1059,7 @@ namespace Lazarus
             {
                 // Only the server's coroutine reports completion, so the kill is applied once even
                 // though every client runs this routine.
-                KillFinishedServerRpc( (int)victim.playerClientId);
+                KillFinishedServerRpc((int)victim.playerClientId);
             }
 
         }
@@ -1106,7 +1098,7 @@ namespace Lazarus
                 // kill happens once across the network.
                 if (victim != null && victim == GameNetworkManager.Instance.localPlayerController && !victim.isPlayerDead)
                 {
-                    victim.DamagePlayer(100, true, true, CauseOfDeath.Strangulation, 1, false, default(Vector3));
+                    victim.DamagePlayer(100, true, true, CauseOfDeath.Strangulation, 1);
                 }
             }
             // Kill whatever coroutine we started earlier
@@ -1219,7 +1211,7 @@ namespace Lazarus
             // Cache once per spawn
             if (allTeleports == null || allTeleports.Length == 0)
             {
-                allTeleports = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>();
+                allTeleports = FindObjectsOfType<EntranceTeleport>();
             }
 
             EntranceTeleport closest = null;
@@ -1252,7 +1244,7 @@ namespace Lazarus
 
             if (allTeleports == null || allTeleports.Length == 0)
             {
-                allTeleports = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>();
+                allTeleports = FindObjectsOfType<EntranceTeleport>();
             }
 
             foreach (var door in allTeleports)
@@ -1602,7 +1594,7 @@ namespace Lazarus
                 timeSinceLastAttack = 0f;
                 // Damage is the current phase's melee value, and the attack animation is relayed
                 // to all clients.
-                hitPlayer.DamagePlayer(lvlDamageCurrent, true, true, CauseOfDeath.Bludgeoning, 0, false, default(Vector3));
+                hitPlayer.DamagePlayer(lvlDamageCurrent, true, true, CauseOfDeath.Bludgeoning, 0);
                 PlayAttackAnimationServerRpc();
                 if (GameNetworkManager.Instance.localPlayerController != null)
                 {
