@@ -682,7 +682,7 @@ namespace Lazarus
                 return;
             }
 
-            // 2) Still in same zone — check LOS
+            // Still in same zone — check LOS
             if (CheckLineOfSightForPlayer(70f, 60) == targetPlayer)
             {
                 // Seeing the target clears the lost-sight count and records where it was last
@@ -706,7 +706,7 @@ namespace Lazarus
                 lostLOSTimer += AIIntervalTime;
             }
 
-            // 3) Lost LOS long enough — drop target and search around last known pos
+            // Lost LOS long enough — drop target and search around last known pos
             if (lostLOSTimer >= 3.5f)
             {
                 // The search is centred on the last seen position rather than the enemy's own.
@@ -900,7 +900,7 @@ namespace Lazarus
                 yield break;
             }
 
-            // Optional: small delay before resuming
+            // Small delay before resuming
             yield return new WaitForSeconds(1.5f);
 
             
@@ -1266,7 +1266,7 @@ namespace Lazarus
         /// </summary>
         private void TeleportEnemyAndSync(Vector3 pos, bool setOutside)
         {
-            // 1) Local side‐effect on the owner only
+            // Local side‐effect on the owner only
             if (IsOwner)
             {
                 TeleportEnemy(pos, setOutside);
